@@ -552,8 +552,8 @@ namespace ControllerUpgrader {
                 force_flash = true;
 
             // A running firmware that is newer than the bundled image is left in place, and so is
-            // an equal one.
-            if (FwInfoFromBytes[RunningMirror].Value.timestamp > image.info.Value.timestamp)
+            // an equal one. A blank one (force_flash) reads as newer, so it skips this check.
+            if (!force_flash && FwInfoFromBytes[RunningMirror].Value.timestamp > image.info.Value.timestamp)
                 return FirmwareProgramResult.FIRMWARE_PROGRAMMING_NEWER_FIRMWARE_PRESENT;
 
             if (FwInfoFromBytes[RunningMirror].Value.timestamp == image.info.Value.timestamp)
