@@ -150,7 +150,9 @@ namespace HidLibrary
             switch (command)
             {
                 case 0xAA when in_flash: // read flash
-                    return Send(flash.Skip((int)address).Take((int)length).ToArray());
+                    var read = new byte[length];
+                    Array.Copy(flash, address, read, 0, length);
+                    return Send(read);
                 case 0xAB when in_flash: // write flash
                     receive_address = address;
                     receive_left = length;
