@@ -626,6 +626,9 @@ namespace ControllerUpgrader {
         {
             while (!ControllerComms.finish_thread)
             {
+                // The previous pass's device is closed before the next enumeration opens another.
+                _device?.CloseDevice();
+
                 // Every pass starts as disconnected. The 50 ms sleep keeps enumeration from
                 // spinning while no controller is present.
                 UpdateConnectionState(ControllerConnectionState.CONTROLLER_DISCONNECTED);
@@ -739,6 +742,8 @@ namespace ControllerUpgrader {
                     }
                 }
             }
+
+            _device?.CloseDevice();
 
             /* Close the form */
             parentForm.BeginInvoke((Action)(() => parentForm.Close()));

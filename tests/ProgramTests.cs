@@ -42,6 +42,7 @@ namespace ControllerUpgrader.Tests
                 program.WaitFor(() => program.Text("status_label") == CONNECTED, device + " connected");
                 program.Plug(null);
                 program.WaitFor(() => program.Text("status_label") == DISCONNECTED, device + " disconnected");
+                Assert.Equal(0, program.DeviceHandles());
             }
         }
 
@@ -153,6 +154,7 @@ namespace ControllerUpgrader.Tests
             program.Close();
             Assert.True(program.form.IsDisposed);
             Assert.True(ControllerComms.IsThreadFinished());
+            Assert.Equal(0, program.DeviceHandles());
         }
     }
 }

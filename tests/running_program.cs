@@ -1,4 +1,6 @@
 using System.Collections.Concurrent;
+using System.Runtime.InteropServices;
+using System.Text;
 namespace ControllerUpgrader.Tests
 {
     /// <summary>
@@ -47,6 +49,23 @@ namespace ControllerUpgrader.Tests
                 File.Delete(FolderFile("device"));
             else
                 File.WriteAllText(FolderFile("device"), device);
+        }
+
+        [DllImport("libc")]
+        private static extern int readlink(string path, byte[] buffer, int size);
+
+        /// <summary>
+        /// The device handles that the program holds open: this process's file descriptors on the
+        /// folder's device file, which the stand-in's OpenDevice opens.
+        /// </summary>
+        public int DeviceHandles()
+        {
+            var buffer = new byte[4096];
+            return Directory.GetFileSystemEntries("/proc/self/fd").Count(fd =>
+            {
+                int length = readlink(fd, buffer, buffer.Length);
+                return length > 0 && Encoding.UTF8.GetString(buffer, 0, length).StartsWith(FolderFile("device"));
+            });
         }
 
         public Control Control(string name) => form.Controls.Find(name, true)[0];

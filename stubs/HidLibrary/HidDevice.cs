@@ -1,6 +1,7 @@
 /* Stand-in for HidLibrary's HidDevice, which no package registry here serves, and for the
  * controller behind it, since no controller is attached here. The controller is a folder:
- *   device     plugged in while it exists (see HidDevices);
+ *   device     plugged in while it exists (see HidDevices); OpenDevice holds it open as the
+ *              device's handle, until CloseDevice;
  *   input.bin  the input report it sends, report ID first, read anew for each report;
  *   output.bin written with each output report it gets, report ID first;
  *   flash.bin  its 2 MiB flash, loaded once and kept in memory, written back at reset. Without it
@@ -26,6 +27,7 @@ namespace HidLibrary
         private uint receive_address, receive_left;
         private byte[] send_data = new byte[0];
         private int send_offset;
+        private FileStream? handle;
 
         internal HidDevice(string folder, uint product_id)
         {
@@ -58,6 +60,20 @@ namespace HidLibrary
 
         public void OpenDevice()
         {
+            try
+            {
+                handle = new FileStream(Path.Combine(folder, "device"), FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
+            }
+            catch (IOException)
+            {
+                // Unplugged since it was found: nothing to open.
+            }
+        }
+
+        public void CloseDevice()
+        {
+            handle?.Dispose();
+            handle = null;
         }
 
         public HidReport CreateReport()
