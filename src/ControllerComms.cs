@@ -495,7 +495,7 @@ namespace ControllerUpgrader {
         {
             if ((length & 0xFFF) != 0)
             {
-                length += (UInt32)(0x1000 - (length & 0xFFF));
+                length += 0x1000 - (length & 0xFFF);
             }
 
             return length;
@@ -635,14 +635,14 @@ namespace ControllerUpgrader {
                 Thread.Sleep(50);
 
                 /* Try to find controllers */
-                _device = HidDevices.Enumerate(vid: 0x054C, pids: new int[] { (0x0ce6) }).FirstOrDefault();
+                _device = HidDevices.Enumerate(vid: 0x054C, pids: new int[] { 0x0ce6 }).FirstOrDefault();
                 if (_device == null)
                 {
-                    _device = HidDevices.Enumerate(vid: 0x054C, pids: new int[] { (0x0df2) }).FirstOrDefault();
+                    _device = HidDevices.Enumerate(vid: 0x054C, pids: new int[] { 0x0df2 }).FirstOrDefault();
                 }
                 if (_device == null)
                 {
-                    _device = HidDevices.Enumerate(vid: 0x1C1A, pids: new int[] { (0x0df2) }).FirstOrDefault();
+                    _device = HidDevices.Enumerate(vid: 0x1C1A, pids: new int[] { 0x0df2 }).FirstOrDefault();
                 }
 
                 if (_device != null)
