@@ -524,14 +524,14 @@ namespace ControllerUpgrader {
             /* get firmware version info */
             var FwInfo = new byte[2][];
             var FwInfoFromBytes = new firmware_image_info?[2];
-            uint NewMirror = 0;
+            uint NewMirrorAddress = 0;
 
             // The new image always goes to the bank that is not running: mirror 0 gets 0x110000
             // and mirror 1 gets 0x20000. Each bank's info header is read at 0x10F000 and 0x1FF000.
             if (RunningMirror != 0)
-                NewMirror = 0x20000;
+                NewMirrorAddress = 0x20000;
             else
-                NewMirror = 0x110000;
+                NewMirrorAddress = 0x110000;
 
             /* Give the controller some time to settle */
             Thread.Sleep(1000);
@@ -563,13 +563,13 @@ namespace ControllerUpgrader {
             UpdateConnectionState(ControllerConnectionState.FIRMWARE_PROGRAMMING);
 
             /* erase backup firmware */
-            if (!FirmwareEraseFlash(NewMirror, 1024 * 960))
+            if (!FirmwareEraseFlash(NewMirrorAddress, 1024 * 960))
                 return FirmwareProgramResult.FIRMWARE_PROGRAMMING_FAILED;
 
             /* write new firmware to flash and verify write */
             for (uint offset = 0; offset < image.data.Length - 0x1000; offset += 0x1000)
             {
-                if (!FirmwareWriteFlash(NewMirror + offset, image.data.AsSpan((int)offset, 0x1000), 0x1000))
+                if (!FirmwareWriteFlash(NewMirrorAddress + offset, image.data.AsSpan((int)offset, 0x1000), 0x1000))
                     return FirmwareProgramResult.FIRMWARE_PROGRAMMING_FAILED;
 
                 /* update UI */
@@ -579,7 +579,7 @@ namespace ControllerUpgrader {
             for (uint offset = 0; offset < image.data.Length - 0x1000; offset += 0x1000)
             {
                 byte[] flash_buf;
-                if (!FirmwareReadFlash(NewMirror + offset, out flash_buf, 0x1000))
+                if (!FirmwareReadFlash(NewMirrorAddress + offset, out flash_buf, 0x1000))
                     return FirmwareProgramResult.FIRMWARE_PROGRAMMING_FAILED;
 
                 if (!image.data.AsSpan((int)offset, 0x1000).SequenceEqual(flash_buf))
@@ -590,11 +590,11 @@ namespace ControllerUpgrader {
             }
 
             /* write last sector */
-            if (!FirmwareWriteFlash(NewMirror + (uint)image.data.Length - 0x1000, image.data.AsSpan(image.data.Length - 0x1000, 0x1000), 0x1000))
+            if (!FirmwareWriteFlash(NewMirrorAddress + (uint)image.data.Length - 0x1000, image.data.AsSpan(image.data.Length - 0x1000, 0x1000), 0x1000))
                 return FirmwareProgramResult.FIRMWARE_PROGRAMMING_FAILED;
 
             byte[] read_buffer;
-            if (!FirmwareReadFlash(NewMirror + (uint)image.data.Length - 0x1000, out read_buffer, 0x1000))
+            if (!FirmwareReadFlash(NewMirrorAddress + (uint)image.data.Length - 0x1000, out read_buffer, 0x1000))
                 return FirmwareProgramResult.FIRMWARE_PROGRAMMING_FAILED;
 
             if (!image.data.AsSpan(image.data.Length - 0x1000, 0x1000).SequenceEqual(read_buffer))
