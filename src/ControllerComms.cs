@@ -21,7 +21,7 @@ namespace ControllerUpgrader {
         private static Mutex mut = new Mutex();
         private static bool current_output_state_valid = false;
         private static dualsense_output_report current_output_state = new dualsense_output_report();
-        private static bool DualShockController = false;
+        private static bool UnsupportedFirmware = false;
         private static bool NewerFirmware = false;
         // For flushing the handle
         [DllImport("hid.dll", CharSet = CharSet.Unicode)]
@@ -146,7 +146,7 @@ namespace ControllerUpgrader {
             dualsense_input_report retval;
             mut.WaitOne();
             retval = current_input_state;
-            unsupported_firmware = DualShockController;
+            unsupported_firmware = UnsupportedFirmware;
             newer_firmware = NewerFirmware;
             mut.ReleaseMutex();
             return retval;
@@ -688,11 +688,11 @@ namespace ControllerUpgrader {
                             // Both flags are cleared first so a result left over from an earlier
                             // controller is not reported for this one.
                             NewerFirmware = false;
-                            DualShockController = false;
+                            UnsupportedFirmware = false;
                             if (programming_result == FirmwareProgramResult.FIRMWARE_UNKNOWN_CONTROLLER_TYPE)
                             {
                                 /* might be a dualsense UVC device?? */
-                                DualShockController = true;
+                                UnsupportedFirmware = true;
                             }
                             else if (programming_result == FirmwareProgramResult.FIRMWARE_PROGRAMMING_NEWER_FIRMWARE_PRESENT)
                             {
